@@ -79,12 +79,12 @@ public class LicenseServerService
 	}
 
 	/// <summary>
-	/// Under a debugger the server address comes from Server.json in the working directory;
-	/// otherwise the fixed service address is used.
+	/// When Server.json is in the working directory the server address comes from it; otherwise
+	/// the fixed service address is used.
 	/// </summary>
 	public static string GetLicenseServer()
 	{
-		if (Debugger.IsAttached)
+		if (File.Exists("Server.json"))
 		{
 			var config = System.Text.Json.JsonSerializer.Deserialize<ServerConfig>(File.ReadAllText("Server.json"), jsonSerializerOptions);
 			if (config != null)

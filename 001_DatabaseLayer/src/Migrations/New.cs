@@ -20,15 +20,15 @@ namespace DatabaseLayer.Migrations
         /// </summary>
         public static void MakeDB()
         {
-            MakeAnaylzersTable();
-            AddTranslationTable();
-            AddSettingsTable();
-            AddSubTestsTable();
-            AddSupportedDevicesTable();
-            AddTestsDataTable();
-            AddTestListsTable();
-            AddUsersTable();
-            AddUserPermissionsTable();
+            Analyzer.AddAnalyzersTable();
+            NameTranslation.AddTranslationTable();
+            Setting.AddSettingsTable();
+            SubTest.AddSubTestsTable();
+            SupportedDevice.AddSupportedDevicesTable();
+            TestData.AddTestsDataTable();
+            TestList.AddTestListsTable();
+            User.AddUsersTable();
+            UserPermission.AddUserPermissionsTable();
         }
 
         public static void MakeAnaylzersTable()

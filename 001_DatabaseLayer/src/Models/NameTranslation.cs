@@ -83,11 +83,12 @@ namespace DatabaseLayer.Models
                 }
                 else if(abdPart!="")
                 {
-                    // abdPart is never reset, so every word after the first "عبد" is appended to
-                    // the growing compound before lookup.
+                    // The word after "عبد" completes the compound, which is looked up once and
+                    // then cleared so later words are translated on their own.
                     abdPart= abdPart + " " + parts[i];
 
                     parts[i] = GetEnTranslation(abdPart);
+                    abdPart = "";
                     continue;
                 }
                 parts[i] = GetEnTranslation(parts[i]);
