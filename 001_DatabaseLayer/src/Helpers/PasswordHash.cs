@@ -27,10 +27,12 @@ namespace DatabaseLayer.Helpers
             try
             {
                 string[] parts = correctHash.Split(':');
+                if (parts.Length != 3)
+                    return false;
                 byte[] salt = Convert.FromBase64String(parts[1]);
                 byte[] hash = Convert.FromBase64String(parts[2]);
                 byte[] testHash = Rfc2898DeriveBytes.Pbkdf2(password, salt, int.Parse(parts[0]), HashAlgorithmName.SHA256, hash.Length);
-                return parts.Length == 3 && CryptographicOperations.FixedTimeEquals(hash, testHash);
+                return CryptographicOperations.FixedTimeEquals(hash, testHash);
             }
             catch (Exception)
             {
