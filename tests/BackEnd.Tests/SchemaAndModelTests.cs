@@ -27,20 +27,19 @@ public class SchemaAndModelTests : TestDatabase
     }
 
     [Fact]
-    public void UpdateAnaylzersTable_RenamesOldColumns_AndThrowsOnSecondRun()
+    public void UpdateAnaylzersTable_OnATableNewBuilt_LeavesAnalyzersUsable()
     {
         File.Delete(Path.Combine(AppContext.BaseDirectory, "Database.db"));
+        New.MakeAnaylzersTable();
+        New.AddTestsDataTable();
         using (var db = Database.GetSqLiteConnection())
-            db.Execute("CREATE TABLE analyzers (ID INTEGER PRIMARY KEY, supported_device_id INTEGER, name TEXT, connection_type TEXT, tcp_ip_type TEXT, ip_address TEXT, port TEXT, active INTEGER, baud_rate TEXT, parity TEXT, stop_bits TEXT, data_bits TEXT)");
+            Assert.Equal(new[] { "DeviceID", "TestListID" }, db.Query<string>("SELECT [from] FROM pragma_foreign_key_list('tests_data') ORDER BY [from]"));
 
         V1_4_1.UpdateAnaylzersTable();
-
-        using (var db = Database.GetSqLiteConnection())
-        {
-            var columns = db.Query<string>("SELECT name FROM pragma_table_info('analyzers')").ToList();
-            Assert.Equal(new[] { "ID", "SupportedDeviceID", "name", "ConnectionType", "TcpIPType", "IPAddress", "Port", "Active", "BaudRate", "Parity", "StopBits", "DataBits" }, columns);
-        }
+        New.MakeDB();
+        Analyzer.SaveAnalyzer(new Analyzer { Name = "A1", SupportedDeviceID = 1, TestListID = 1, ConnectionType = "TCP", Port = "5000" });
         Assert.ThrowsAny<Exception>(V1_4_1.UpdateAnaylzersTable);
+        Assert.Equal("5000", Assert.Single(Analyzer.GetAllAnalyzers()).Port);
     }
 
     [Fact]
@@ -151,6 +150,9 @@ public class SchemaAndModelTests : TestDatabase
         Assert.Empty(TestData.GetTestsDataByFilter(""));
         TestData.DeleteTestsData(test);
         Assert.Equal(90, Assert.Single(TestData.GetTestsDataByDeviceID(5)).ID);
+        forced.DeviceID = 6;
+        TestData.SaveTestsData(forced);
+        Assert.Empty(TestData.GetTestsDataByDeviceID(5));
     }
 
     [Fact]
@@ -171,13 +173,29 @@ public class SchemaAndModelTests : TestDatabase
     }
 
     [Fact]
-    public void UpdateUserPermissions_ReplacesTheWholeSet()
+    public void UserPermissions_ReplaceTheWholeSet_AndGrantsReachEveryUser()
     {
         var user = User.SaveUser(new User { Name = "Lab", UserName = "lab", Password = PasswordHash.CreateHash("x"), Active = true });
         Assert.True(User.GetUserByID(user.ID).Active);
         UserPermission.UpdateUserPermissions(user.ID, new List<UserPermission> { new UserPermission { UserID = user.ID, Permission = "FileExit" }, new UserPermission { UserID = user.ID, Permission = "OpenLog" } });
         UserPermission.UpdateUserPermissions(user.ID, new List<UserPermission> { new UserPermission { UserID = user.ID, Permission = "MonitorDevices" } });
         Assert.Equal("MonitorDevices", Assert.Single(UserPermission.GetPermissionByUserID(user.ID)).Permission);
+
+        // The seeded "user" already holds both grants, and comes before lab.
+        using (var db = Database.GetSqLiteConnection())
+            db.Execute("DROP TABLE NameTranslation");
+        NameTranslation.AddTranslationTable();
+        var host = System.Reflection.Assembly.GetEntryAssembly();
+        System.Reflection.Assembly.SetEntryAssembly(typeof(User).Assembly);
+        try
+        {
+            UserPermission.AddUserPermissionsTable();
+        }
+        finally
+        {
+            System.Reflection.Assembly.SetEntryAssembly(host);
+        }
+        Assert.Equal(new[] { "MonitorDevices", "NameTranslation", "SendToDeviceManually" }, UserPermission.GetPermissionByUserID(user.ID).Select(p => p.Permission).Order());
     }
 
     [Fact]

@@ -92,12 +92,11 @@ namespace DatabaseLayer.Migrations
                     connection.Execute(query);
 
                     // Grants NameTranslation to every existing user, but only on the run that
-                    // created the table. A user who already has that row raises a primary key
-                    // error, which stops the remaining grants.
+                    // created the table. A user who already has that row is skipped.
                     var users = User.GetAllUsers();
                     foreach (var item in users)
                     {
-                        query = @"INSERT INTO [user_permissions] ([user_id],'permission') VALUES(@UserID,'NameTranslation')";
+                        query = @"INSERT OR IGNORE INTO [user_permissions] ([UserID],'permission') VALUES(@UserID,'NameTranslation')";
                         connection.Execute(query, new { UserID = item.ID });
                     }
                 }
@@ -200,7 +199,7 @@ namespace DatabaseLayer.Migrations
 	                    'ReciveFromDevice'	INTEGER NOT NULL,
 	                    'Precision'	TEXT COLLATE NOCASE,
                         FOREIGN KEY('DeviceID') REFERENCES 'supported_devices'('ID') ON DELETE CASCADE,
-                        FOREIGN KEY('LISTestID') REFERENCES 'test_lists'('ID') ON DELETE CASCADE,
+                        FOREIGN KEY('TestListID') REFERENCES 'test_lists'('ID') ON DELETE CASCADE,
 	                    PRIMARY KEY('ID' AUTOINCREMENT));";
 
                     connection.Open();

@@ -29,7 +29,7 @@ namespace DatabaseLayer.Models
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
         /// <summary>
@@ -107,8 +107,8 @@ namespace DatabaseLayer.Models
         }
         /// <summary>
         /// Creates the translation table with its indexes and grants every existing user the
-        /// NameTranslation permission; if the table already exists the create throws and the grants
-        /// are skipped.
+        /// NameTranslation permission, skipping users who hold it already; if the table already
+        /// exists the create throws and the grants are skipped.
         /// </summary>
         public static void AddTranslationTable()
         {
@@ -132,7 +132,7 @@ namespace DatabaseLayer.Models
                     var users = User.GetAllUsers();
                     foreach (var user in users)
                     {
-                        tableQuery = "INSERT INTO [user_permissions] ([user_id],'permission') VALUES(@UserID,'NameTranslation')";
+                        tableQuery = "INSERT OR IGNORE INTO [user_permissions] ([user_id],'permission') VALUES(@UserID,'NameTranslation')";
                         db.Execute(tableQuery, new { UserID = user.ID });
                     }
                 }

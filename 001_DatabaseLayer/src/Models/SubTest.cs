@@ -14,7 +14,8 @@ namespace DatabaseLayer.Models
     {
         /// <summary>
         /// Sub-tests cached per test ID. The entry for a test ID is removed whenever a sub-test
-        /// with that TestID is saved or deleted through this class.
+        /// with that TestID is saved or deleted through this class, and on update also the entry
+        /// of the test it had before.
         /// </summary>
         private static readonly Dictionary<int,List<SubTest>> Caching = new Dictionary<int, List<SubTest>>();
 
@@ -95,6 +96,7 @@ namespace DatabaseLayer.Models
             // ID, and the database assigns a fresh ID.
             if (test.ID != 0 && !forceInsert)
             {
+                Caching.Remove(GetSubTestsByID(test.ID).TestID);
                 var query = @"UPDATE [sub_tests] SET [test_id] =@TestID ,[sub_test_code] = @SubTestCode ,[lis_sub_test_code] =
                        @LisSubTestCode,[precision] = @Precision ,[sbuTestName] = @Name WHERE ID=@ID";
                 cn.Execute(query,test);

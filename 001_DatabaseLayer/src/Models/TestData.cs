@@ -14,7 +14,8 @@ namespace DatabaseLayer.Models
     {
         /// <summary>
         /// Tests cached per device ID. The entry for a device is removed when a test with that
-        /// DeviceID is saved or deleted through this class.
+        /// DeviceID is saved or deleted through this class, and on update also the entry of the
+        /// device the test had before.
         /// </summary>
         private static readonly Dictionary<int, List<TestData>> Caching = new Dictionary<int, List<TestData>>();
 
@@ -124,12 +125,13 @@ namespace DatabaseLayer.Models
 
         public static TestData SaveTestsData(TestData test, bool forceInsert = false)
         {
-            // Only the entry for test.DeviceID is cleared.
             Caching.Remove(test.DeviceID);
             using IDbConnection cn = Database.GetSqLiteConnection();
             cn.Open();
             if (test.ID != 0 && !forceInsert)
             {
+                // The test may move to another device, whose old entry then lists it no more.
+                Caching.Remove(GetTestsDataByID(test.ID).DeviceID);
                 const string updateQuery = @"UPDATE [tests_data] SET device_id =@DeviceID, 
                             lis_test_id =@LISTestID, test_list_id =@TestListID, 
                             name =@Name , code =@Code, priority =@Priority, 

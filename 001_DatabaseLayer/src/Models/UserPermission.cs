@@ -150,10 +150,8 @@ namespace DatabaseLayer.Models
                         List<User> users = User.GetAllUsers();
                         foreach (var item in users)
                         {
-                            // A user who already holds this permission violates the primary key.
-                            // That exception leaves the loop, so users after that one are not
-                            // granted it.
-                            query = "INSERT INTO [user_permissions] ([user_id],'permission') VALUES(@UserID,'SendToDeviceManually')";
+                            // A user who already holds this permission is skipped.
+                            query = "INSERT OR IGNORE INTO [user_permissions] ([user_id],'permission') VALUES(@UserID,'SendToDeviceManually')";
                             connection.Execute(query, new { UserID = item.ID });
                         }
                     }
