@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,7 +18,7 @@ namespace DatabaseLayer.Models
         public string ArabicName { get; set; }
         public static async Task UploadDataListAsync(List<NameTranslation> data)
         {
-            using var conn = Database.GetSqLiteConnection() as SQLiteConnection;
+            using var conn = Database.GetSqLiteConnection();
 
             try
             {
@@ -27,7 +26,7 @@ namespace DatabaseLayer.Models
                // leaves earlier entries unchanged.
                await conn.ExecuteAsync("insert OR IGNORE INTO NameTranslation(EnglishName, ArabicName) values(@EnglishName, @ArabicName)", data);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -56,7 +55,7 @@ namespace DatabaseLayer.Models
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "";
             }
