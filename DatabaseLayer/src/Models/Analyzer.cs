@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using System.Reflection.PortableExecutable;
 using System.Data;
 
 namespace DatabaseLayer.Models
@@ -224,7 +223,7 @@ namespace DatabaseLayer.Models
                     tableQuery = @"CREATE UNIQUE INDEX 'analyzers_IX_analyzers' ON 'analyzers' ('name'	DESC);";
                     db.Execute(tableQuery);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
 
@@ -261,7 +260,7 @@ namespace DatabaseLayer.Models
                     db.Execute("PRAGMA writable_schema = 0;");
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     throw;
                 }

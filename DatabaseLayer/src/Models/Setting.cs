@@ -61,7 +61,7 @@ namespace DatabaseLayer.Models
                 else
                 {
                     String insertSql = @"INSERT INTO [settings] (setting_name,setting_value) VALUES(@Name, @Value); SELECT last_insert_rowid();";
-                    var settingId = db.QuerySingle<int>(insertSql, setting);
+                    db.QuerySingle<int>(insertSql, setting);
                     // Re-reads by name so the event and the caller get the stored row with its new
                     // ID.
                     var result = GetSettingsByName(setting.Name);

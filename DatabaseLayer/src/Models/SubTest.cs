@@ -65,7 +65,6 @@ namespace DatabaseLayer.Models
         public static SubTest GetSubTestsByID(int ID)
         {
             const string query = "SELECT [ID],[test_id],[sub_test_code],[lis_sub_test_code],[precision],[sbuTestName] FROM [sub_tests] WHERE ID =@ID";
-            var c = new SubTest();
             try
             {
                 using IDbConnection cn = Database.GetSqLiteConnection();
@@ -76,7 +75,7 @@ namespace DatabaseLayer.Models
             }
             catch (Exception)
             {
-                return c;
+                return new SubTest();
             }
         }
         public static SubTest GetSubTest(int testID,string subTestCode)

@@ -45,7 +45,6 @@ namespace DatabaseLayer.Models
         /// <returns></returns>
         public static List<SupportedDevice> GetAllDevices()
         {
-            List<SupportedDevice> devices = new List<SupportedDevice>();
             const string query = "SELECT ID, name, class FROM [supported_devices]";
             try
             {
@@ -55,7 +54,7 @@ namespace DatabaseLayer.Models
             }
             catch (Exception)
             {
-                return devices;
+                return new List<SupportedDevice>();
             }
         }
         /// <summary>

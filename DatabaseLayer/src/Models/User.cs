@@ -74,7 +74,6 @@ namespace DatabaseLayer.Models
         /// <returns></returns>
         public static User GetUserByID(int ID)
         {
-            User user = new User();
             const string query = "SELECT [ID],[name],[user_name],[password],[active] FROM [users] WHERE ID=@ID";
             try
             {
@@ -85,7 +84,7 @@ namespace DatabaseLayer.Models
             }
             catch (Exception)
             {
-                return user;
+                return new User();
             }
         }
 
