@@ -32,7 +32,7 @@ namespace SQLMigration.Models
             {
                 Connection.Execute(stmt);
             }
-            catch (Exception ex) 
+            catch (Exception) 
             { 
              //ignore it already exist
             }
@@ -42,7 +42,7 @@ namespace SQLMigration.Models
             {
                 Connection.Execute(stmt);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //ignore it already exist
             }
@@ -53,7 +53,7 @@ namespace SQLMigration.Models
             {
                 Connection.Execute(stmt);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //ignore it already exist
             }
@@ -203,20 +203,16 @@ namespace SQLMigration.Models
 
             string uri = $"{LicenseServerService.GetLicenseServer()}/api/updaters/addNewLicense";
 
-            var sss =  JsonConvert.SerializeObject(license, Newtonsoft.Json.Formatting.Indented);
-
-
-            // The request body is the license serialized by System.Net.Http.Json, not by the
-            // Newtonsoft call above.
+            // The request body is the license serialized by System.Net.Http.Json.
             var response = await client.PostAsJsonAsync(uri, license);
 
             response.EnsureIsSuccessStatusCode();
             var str =await response.Content.ReadAsStringAsync();
-            var response2 = JsonConvert.DeserializeObject<LicenseServerLayer.Models.Responses.LicenseServerResponse>(str);
+            var serverResponse = JsonConvert.DeserializeObject<LicenseServerLayer.Models.Responses.LicenseServerResponse>(str);
 
 
             // When the response has no license nothing is linked and null is returned.
-            response2.License?.Devices.ForEach(device =>
+            serverResponse.License?.Devices.ForEach(device =>
             {
                 // Each device the server returns is matched back to the input license's device by
                 // trimmed name, and takes that device's ID as its OldID, so later steps can map
@@ -225,7 +221,7 @@ namespace SQLMigration.Models
             });
             
 
-            return response2.License;
+            return serverResponse.License;
 
         }
 

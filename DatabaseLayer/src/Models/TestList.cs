@@ -12,15 +12,15 @@ namespace DatabaseLayer.Models
     /// </summary>
     public class TestList
     {
-        /// <summary>
-        /// Reads the device from the database on every call. Returns null if the device is missing.
-        /// </summary>
         public int ID { get; set; }
         [Column("name")]
         public string Name { get; set; }
         [Column("device_id")]
         public int DeviceID { get; set; }
 
+        /// <summary>
+        /// Reads the device from the database on every call. Returns null if the device is missing.
+        /// </summary>
         public SupportedDevice Device()
         {
             return SupportedDevice.GetDeviceByID(this.DeviceID);
